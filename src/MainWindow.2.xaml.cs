@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -308,7 +308,7 @@ namespace runsazmantest
         static public string ExeQuery(string DataSource)//اجرای کورهای اپدیت کننده دیتابیسی
         {
             string connectString = "Data Source=" + (DataSource.ToString()) + ";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";
-            SqlConnection conn = new System.Data.SqlClient.SqlConnection(connectString);
+            SqlConnection conn = new SqlConnection(connectString);
             string retValue = "";
             foreach (string fileName in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory + "Files/1-query", "*.sql"))
             {

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Windows.Threading;
 using System.IO;
 using System.Threading.Tasks;
