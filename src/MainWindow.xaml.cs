@@ -431,7 +431,7 @@ namespace runsazmantest
 
             // Every backslash is removed from the address before it is used as the server.
             var svr1 = address.Replace("\\", "");
-            var source1 = @"Data Source=" + svr1.ToString() + ";Initial Catalog=" + _userName.ToString() + ";Persist Security Info=True";
+            var source1 = svr1.ToString() + ";Initial Catalog=" + _userName.ToString() + ";Persist Security Info=True";
             SqlConnection Con = new SqlConnection(source1);
             string frLog = "";
             foreach (var file in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory + @"Updates\New_1398_03_02", "*.sql"))
@@ -490,7 +490,7 @@ namespace runsazmantest
             {
                 string connStr = @"Data Source=" + _ko + "','" + _vr + "'))";
                 string sqlCmd2 = "update dbo.BasicInformation set BaseSystemVersion=dbo.EncryptionFn(@OldVersion,@TmpVer)";
-                SqlConnection con3 = new SqlConnection(connStr);
+                SqlConnection con3 = new SqlConnection(conStr);
                 SqlCommand cmd3 = new SqlCommand(sqlCmd2, con3);
                 // A null parameter value would count as not supplied, so null is sent as an empty
                 // string.
