@@ -110,7 +110,11 @@ namespace runsazmantest
             //update query sql
             if (lansetting.type=="سرور")
             {
-                string txt = ExeQuery(lansetting.address);
+                string txt = null;
+                try
+                { txt = ExeQuery(lansetting.address); }
+                catch
+                { }
                 if (txt!=null)//اگر مقدار بازگشتی داشت
                 {
                     txtLog.Text = txt.ToString();
@@ -124,7 +128,10 @@ namespace runsazmantest
             //update Copy
             string sourcePath = AppDomain.CurrentDomain.BaseDirectory + "Files/2-copy2haml";
             string targetPath = "D:/hamlnaghl";
-            Copy(sourcePath, targetPath);
+            try
+            { Copy(sourcePath, targetPath); }
+            catch
+            { txtLog.Text += " ××× پوشه " + sourcePath.ToString() + " کپی نشد\n\n"; }
 
             try
             { Process.Start(AppDomain.CurrentDomain.BaseDirectory + "Files/help.pdf"); }
@@ -220,6 +227,7 @@ namespace runsazmantest
                     inputLine = reader.ReadLine(); 
                     i++;
                 }
+                reader.Close();
                 string address = sum[0]+"\\"+sum[1];
                 lansetting.address = address;
                 // The address always contains the backslash, so Substring never sees an empty
@@ -262,6 +270,7 @@ namespace runsazmantest
                     inputLine = reader.ReadLine();
                     i++;
                 }
+                reader.Close();
                 ver2ver.NewVersion = sum[0];
                 ver2ver.OldVersion = sum[1];
                 return ver2ver;
@@ -291,6 +300,7 @@ namespace runsazmantest
                 SqlDataReader dread = dcmd.ExecuteReader();
                 dread.Read();
                 string DBVersion = dread[0].ToString();
+                connection.Close();
                 return DBVersion;
             }
             catch
@@ -331,6 +341,7 @@ namespace runsazmantest
                     retValue += "------------------------------------------------------------------------------------------------------------------------------------------------------------------------\n";
                 }
             }
+            conn.Close();
             retValue += "\n--------------------- کپی فایل ها ---------------------\n";
             return retValue;
         }

@@ -125,9 +125,14 @@ namespace runsazmantest
             {
                 if (structX.address.Contains("Data Source=."))
                 {
-                    string tmpQuery = ExeQueryWeb(structX.address,
+                    string tmpQuery = null;
+                    try
+                    {
+                        tmpQuery = ExeQueryWeb(structX.address,
                         structX.par3,
                         structX.par4);
+                    }
+                    catch { }
                     if (tmpQuery != null)
                     {
                         // Assigning replaces anything already in the log rather than appending.
@@ -144,7 +149,12 @@ namespace runsazmantest
             {
                 if (structX.type == "ODBC")
                 {
-                    string tmpQuery = ExeQuery(structX.address);
+                    string tmpQuery = null;
+                    try
+                    {
+                        tmpQuery = ExeQuery(structX.address);
+                    }
+                    catch { }
                     if (tmpQuery != null)
                     {
                         txtLogPatch.Text = tmpQuery.ToString();
@@ -164,7 +174,14 @@ namespace runsazmantest
             string SourceDir, DestDir;
             SourceDir = AppDomain.CurrentDomain.BaseDirectory + "New\\n"; ;
             DestDir = txtFolder.Text;
-            CopyDirectory(SourceDir, DestDir);
+            try
+            {
+                CopyDirectory(SourceDir, DestDir);
+            }
+            catch
+            {
+                this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + SourceDir.ToString() + "\n";
+            }
             #endregion
             #region 'فعال سازی Sazman
             try
@@ -255,6 +272,7 @@ namespace runsazmantest
                     line = sr.ReadLine();
                     i++;
                 }
+                sr.Close();
                 // Example: lines "srv" and ";User ID=u" give "srv;Persist Security Info=True;User
                 // ID=u". An empty file gives ";Persist Security Info=True", which is classed
                 // SQLSERVER.
@@ -313,6 +331,7 @@ namespace runsazmantest
                     line = sr.ReadLine();
                     i++;
                 }
+                sr.Close();
                 st_fv.NewVersion = arrLines[0];
                 st_fv.OldVersion = arrLines[1];
                 return st_fv;
@@ -340,7 +359,9 @@ namespace runsazmantest
                 con.Open();
                 SqlDataReader dr = cmd.ExecuteReader();
                 dr.Read();
-                return dr[0].ToString();
+                string tmpVer = dr[0].ToString();
+                con.Close();
+                return tmpVer;
             }
             catch (Exception)
             {
@@ -377,6 +398,7 @@ namespace runsazmantest
                     tmpStr += "\n";
                 }
             }
+            con.Close();
             tmpStr += "\n 9999999999999999999";
             return tmpStr;
         }
@@ -455,6 +477,7 @@ namespace runsazmantest
                 }
 
             }
+            Con.Close();
             frLog += "\n 9999999999999999999";
             return frLog;
         }
