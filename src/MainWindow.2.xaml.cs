@@ -54,8 +54,7 @@ namespace runsazmantest
         {
             InitializeComponent();
             lansetting = LanSetting();//واکشی لن ستینگ
-            Ver2Ver ver2ver = new Ver2Ver();
-            ver2ver = VersionTXT();//واکشی ورژن2ورژن
+            Ver2Ver ver2ver = VersionTXT();//واکشی ورژن2ورژن
             btnUpdate.Content = ("بروزرسانی به نسخه"+ver2ver.OldVersion);//نوشتن روی دکمه
             lbl.Content = ("بروزرسانی نرم افزار حمل و نقل norrelix از نسخه " + ver2ver.NewVersion + " به "+ver2ver.OldVersion+"\nنوع کامپیوتر : "+lansetting.type);//نوشتن روی لیبل
             if (lansetting != null)//اگر فایل لن ستینگ وجود داشت
@@ -117,7 +116,7 @@ namespace runsazmantest
                 { }
                 if (txt!=null)//اگر مقدار بازگشتی داشت
                 {
-                    txtLog.Text = txt.ToString();
+                    txtLog.Text = txt;
                     txtLog.Text += "\n\n";
                 }
                 else//اگر نداشت
@@ -131,7 +130,7 @@ namespace runsazmantest
             try
             { Copy(sourcePath, targetPath); }
             catch
-            { txtLog.Text += " ××× پوشه " + sourcePath.ToString() + " کپی نشد\n\n"; }
+            { txtLog.Text += " ××× پوشه " + sourcePath + " کپی نشد\n\n"; }
 
             try
             { Process.Start(AppDomain.CurrentDomain.BaseDirectory + "Files/help.pdf"); }
@@ -139,8 +138,7 @@ namespace runsazmantest
             { }
             try//ذخیره سازی ورژن در دیتابیس سرور norrelix
             {
-                Ver2Ver ver2ver = new Ver2Ver();
-                ver2ver = VersionTXT();
+                Ver2Ver ver2ver = VersionTXT();
                 // Dbup reads SazmanCode outside its own try, so a local read failure ends up in
                 // this catch instead.
                 Dbup(lansetting.address, ver2ver.OldVersion);
@@ -171,11 +169,11 @@ namespace runsazmantest
                     try
                     {
                         File.Copy(srcPath, System.IO.Path.Combine(targetDir, System.IO.Path.GetFileName(srcPath)), true);
-                        txtLog.Text += " √√√ فایل " + srcPath.ToString()+ " با موفقیت کپی شد\n\n";
+                        txtLog.Text += " √√√ فایل " + srcPath+ " با موفقیت کپی شد\n\n";
                     }
                     catch
                     {
-                        txtLog.Text += " ××× فایل " + srcPath.ToString() + " کپی نشد\n\n";
+                        txtLog.Text += " ××× فایل " + srcPath + " کپی نشد\n\n";
                     }
                 }
 
@@ -191,11 +189,11 @@ namespace runsazmantest
                         // The subfolder keeps its own name under the target, mirroring the source
                         // layout.
                         Copy(folderPath, System.IO.Path.Combine(targetDir, System.IO.Path.GetFileName(folderPath)));
-                        txtLog.Text += " √√√ پوشه " + folderPath.ToString() + " با موفقیت کپی شد\n\n";
+                        txtLog.Text += " √√√ پوشه " + folderPath + " با موفقیت کپی شد\n\n";
                     }
                     catch
                     {
-                        txtLog.Text += " ××× پوشه " + folderPath.ToString() + " کپی نشد\n\n";
+                        txtLog.Text += " ××× پوشه " + folderPath + " کپی نشد\n\n";
                     }
                 }   
         }
@@ -292,7 +290,7 @@ namespace runsazmantest
             string connectString;
             try
             {
-                connectString = "Data Source="+(DataSource.ToString())+";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";
+                connectString = "Data Source="+DataSource+";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";
                 string SQLQuery = "select thisDBversion from ConfigApp";
                 SqlConnection connection = new SqlConnection(connectString);
                 SqlCommand dcmd = new SqlCommand(SQLQuery, connection);
@@ -317,7 +315,7 @@ namespace runsazmantest
         /// </summary>
         static public string ExeQuery(string DataSource)//اجرای کورهای اپدیت کننده دیتابیسی
         {
-            string connectString = "Data Source=" + (DataSource.ToString()) + ";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";
+            string connectString = "Data Source=" + DataSource + ";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";
             SqlConnection conn = new SqlConnection(connectString);
             string retValue = "";
             foreach (string fileName in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory + "Files/1-query", "*.sql"))
@@ -331,13 +329,13 @@ namespace runsazmantest
                 {
                     server.ConnectionContext.ExecuteNonQuery(script);
                     retValue += "------------------------------------------------------------------------------------------------------------------------------------------------------------------------\n";
-                    retValue += " √√√ فایل " + fileName.ToString() + "با موفقیت اجرا شد\n\n";
+                    retValue += " √√√ فایل " + fileName + "با موفقیت اجرا شد\n\n";
                     retValue += "------------------------------------------------------------------------------------------------------------------------------------------------------------------------\n";
                 }
                 catch (Exception)
                 {
                     retValue += "------------------------------------------------------------------------------------------------------------------------------------------------------------------------\n";
-                    retValue += " ××× فایل " + fileName.ToString() + "اجرا نشد\n";
+                    retValue += " ××× فایل " + fileName + "اجرا نشد\n";
                     retValue += "------------------------------------------------------------------------------------------------------------------------------------------------------------------------\n";
                 }
             }
@@ -354,7 +352,7 @@ namespace runsazmantest
         {
             string SazmanCode;
             //Initial Cinfiguration Variables
-            string connectString = "Data Source=" + (DataSource.ToString()) + ";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";                        
+            string connectString = "Data Source=" + DataSource + ";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";                        
             string SQLQuery = "select SazmanCode from CompanyInf";
             
             SqlConnection connection = new SqlConnection(connectString);

@@ -40,8 +40,7 @@ namespace runsazmantest
             catch { }
             InitializeComponent();
             structX = CheckTypeDb("pathToDb.txt");
-            FileVersion structVer = new FileVersion();
-            structVer = GetFileVersion();
+            FileVersion structVer = GetFileVersion();
             btnUpdate.Content = "نسخه قبل به روز رسانی : " + structVer.OldVersion;
             label2.Content = "نسخه جدید : " + structVer.NewVersion + " "
                 + " نسخه قبل : " + structVer.OldVersion
@@ -59,7 +58,7 @@ namespace runsazmantest
                     }
                     else
                     {
-                        MessageBoxResult result = MessageBox.Show("نسخه ناسازگاری که قصد به روز رسانی دارید\n شما اکنون ورژن دیگری ارتقا یافته است لطفا تنها از ورژنی که گفته شد استفاده فرمائید");
+                        MessageBox.Show("نسخه ناسازگاری که قصد به روز رسانی دارید\n شما اکنون ورژن دیگری ارتقا یافته است لطفا تنها از ورژنی که گفته شد استفاده فرمائید");
                         System.Environment.Exit(0);
                     }
                 }
@@ -75,13 +74,13 @@ namespace runsazmantest
             // The chosen folder must already contain Sazman.exe.
             if (!File.Exists(txtFolder.Text + "\\Sazman.exe"))
             {
-                MessageBoxResult result = MessageBox.Show("مسیر انتخاب شده نامعتبر است");
+                MessageBox.Show("مسیر انتخاب شده نامعتبر است");
             }
             else
             {
                 if (txtFolder.Text == "")
                 {
-                    MessageBoxResult result = MessageBox.Show("هیچ مسیری انتخاب نشده...");
+                    MessageBox.Show("هیچ مسیری انتخاب نشده...");
                 }
                 imgLoad.Visibility = Visibility.Visible;
                 Mouse.OverrideCursor = Cursors.Wait;
@@ -136,7 +135,7 @@ namespace runsazmantest
                     if (tmpQuery != null)
                     {
                         // Assigning replaces anything already in the log rather than appending.
-                        txtLogPatch.Text = tmpQuery.ToString();
+                        txtLogPatch.Text = tmpQuery;
                         txtLogPatch.Text += "\n###############اجرای فعالسازی هوشمند با موفقیت به پایان رسید###############\n";
                     }
                     else
@@ -157,7 +156,7 @@ namespace runsazmantest
                     catch { }
                     if (tmpQuery != null)
                     {
-                        txtLogPatch.Text = tmpQuery.ToString();
+                        txtLogPatch.Text = tmpQuery;
                         txtLogPatch.Text += "\n###############اجرای فعالسازی هوشمند با موفقیت به پایان رسید###############\n";
                     }
                     else
@@ -172,7 +171,7 @@ namespace runsazmantest
             // Copies the New\n folder under the updater's directory into the chosen install
             // folder.
             string SourceDir, DestDir;
-            SourceDir = AppDomain.CurrentDomain.BaseDirectory + "New\\n"; ;
+            SourceDir = AppDomain.CurrentDomain.BaseDirectory + "New\\n";
             DestDir = txtFolder.Text;
             try
             {
@@ -180,7 +179,7 @@ namespace runsazmantest
             }
             catch
             {
-                this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + SourceDir.ToString() + "\n";
+                this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + SourceDir + "\n";
             }
             #endregion
             #region 'فعال سازی Sazman
@@ -200,8 +199,7 @@ namespace runsazmantest
                 // exception lands in the catch below and only adds a log line.
                 if (!structX.address.Contains("Data Source=."))
                 {
-                    FileVersion _strVer = new FileVersion();
-                    _strVer = GetFileVersion();
+                    FileVersion _strVer = GetFileVersion();
                     UpdateVersionToDb(structX.address, _strVer.OldVersion);
                 }
             }
@@ -226,11 +224,11 @@ namespace runsazmantest
                 try
                 {
                     File.Copy(file, System.IO.Path.Combine(destinationDir, System.IO.Path.GetFileName(file)), true);
-                    this.txtLogPatch.Text += "\nفایل کپی شد \n" + file.ToString() + "\n";
+                    this.txtLogPatch.Text += "\nفایل کپی شد \n" + file + "\n";
                 }
                 catch
                 {
-                    this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + file.ToString() + "\n";
+                    this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + file + "\n";
                 }
             }
             // Get dirs recursively and copy files
@@ -240,11 +238,11 @@ namespace runsazmantest
                 try
                 {
                     CopyDirectory(path, System.IO.Path.Combine(destinationDir, System.IO.Path.GetFileName(path)));
-                    this.txtLogPatch.Text += "\n پوشه کپی شد \n" + path.ToString() + "\n";
+                    this.txtLogPatch.Text += "\n پوشه کپی شد \n" + path + "\n";
                 }
                 catch
                 {
-                    this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + path.ToString() + "\n";
+                    this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + path + "\n";
                 }
             }
         }
@@ -253,16 +251,15 @@ namespace runsazmantest
             SqlPath pathstruct = new SqlPath();
             try
             {
-                string str = _file;
-                if (!File.Exists(str))
+                if (!File.Exists(_file))
                 {
-                    MessageBoxResult result = MessageBox.Show("فایل تنظیمات ایجاد نشده...");
+                    MessageBox.Show("فایل تنظیمات ایجاد نشده...");
                     // Environment.Exit ends the process here, so the constructor never sees a
                     // partial result. The return after Exit in the catch only satisfies the
                     // compiler.
                     System.Environment.Exit(0);
                 }
-                StreamReader sr = new StreamReader(str);
+                StreamReader sr = new StreamReader(_file);
                 string line = sr.ReadLine();
                 string[] arrLines = new string[5];
                 int i = 0;
@@ -309,7 +306,7 @@ namespace runsazmantest
             }
             catch
             {
-                MessageBoxResult result = MessageBox.Show("فایل تنظیمات خراب شده...\n لطفا فایل تنظیمات جدید بسازید");
+                MessageBox.Show("فایل تنظیمات خراب شده...\n لطفا فایل تنظیمات جدید بسازید");
                 System.Environment.Exit(0);
                 return pathstruct;
             }
@@ -337,7 +334,7 @@ namespace runsazmantest
                 return st_fv;
             }
             catch {
-                MessageBoxResult result = MessageBox.Show("فایل ورژن وجود ندارد لطفا ورژن معتبر تهیه نمائید");
+                MessageBox.Show("فایل ورژن وجود ندارد لطفا ورژن معتبر تهیه نمائید");
                 System.Environment.Exit(0);
                 return st_fv;
             }
@@ -352,7 +349,7 @@ namespace runsazmantest
         {
             try
             {
-                string conStr = @"Data Source=" + DataSource.ToString() + ";Initial Catalog=Sazman40;Integrated Security=True";
+                string conStr = @"Data Source=" + DataSource + ";Initial Catalog=Sazman40;Integrated Security=True";
                 string sqlCmd = @"select convert(varchar(10) , convert(nvarchar(120) ,BaseSystemVersion))  from BasicInformation";
                 SqlConnection con = new SqlConnection(conStr);
                 SqlCommand cmd = new SqlCommand(sqlCmd, con);
@@ -365,7 +362,7 @@ namespace runsazmantest
             }
             catch (Exception)
             {
-                MessageBoxResult result = MessageBox.Show("اجازه دسترسی به دیتابیس تعریف شده در فایل تنظیمات وجود ندارد");
+                MessageBox.Show("اجازه دسترسی به دیتابیس تعریف شده در فایل تنظیمات وجود ندارد");
                 System.Environment.Exit(0);
                 return "";
             }
@@ -377,7 +374,7 @@ namespace runsazmantest
         /// </summary>
         public static string ExeQuery(string DataSource)
         {
-            string conStr = @"Data Source=" + DataSource.ToString() + ";Initial Catalog=Sazman40;Integrated Security=True";
+            string conStr = @"Data Source=" + DataSource + ";Initial Catalog=Sazman40;Integrated Security=True";
             SqlConnection con = new SqlConnection(conStr);
             string tmpStr = "";
             foreach (var file in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory + @"\Updates\New_1398_03_02", "*.sql"))
@@ -386,15 +383,15 @@ namespace runsazmantest
                 Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(new Microsoft.SqlServer.Management.Common.ServerConnection(con));
                 try
                 {
-                    var abc = server.ConnectionContext.ExecuteNonQuery(contents);
+                    server.ConnectionContext.ExecuteNonQuery(contents);
                     tmpStr += "\n";
-                    tmpStr += "\nفایل کپی شد \n" + file.ToString() + " با موفقیت به پایان رسید\n";
+                    tmpStr += "\nفایل کپی شد \n" + file + " با موفقیت به پایان رسید\n";
                     tmpStr += "\n";
                 }
                 catch (Exception)
                 {
                     tmpStr += "\n";
-                    tmpStr += "\n گیر کرد در کپی \n" + file.ToString() + "\n";
+                    tmpStr += "\n گیر کرد در کپی \n" + file + "\n";
                     tmpStr += "\n";
                 }
             }
@@ -453,26 +450,26 @@ namespace runsazmantest
 
             // Every backslash is removed from the address before it is used as the server.
             var svr1 = address.Replace("\\", "");
-            var source1 = svr1.ToString() + ";Initial Catalog=" + _userName.ToString() + ";Persist Security Info=True";
+            var source1 = svr1 + ";Initial Catalog=" + _userName + ";Persist Security Info=True";
             SqlConnection Con = new SqlConnection(source1);
             string frLog = "";
             foreach (var file in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory + @"Updates\New_1398_03_02", "*.sql"))
             {
                 // Only the exact text "USE [SazmanPlus]" is redirected; any other USE in a script
                 // keeps its database.
-                string contents = File.ReadAllText(file).Replace("USE [SazmanPlus]", "USE [" + _userName.ToString() + "]");
+                string contents = File.ReadAllText(file).Replace("USE [SazmanPlus]", "USE [" + _userName + "]");
                 Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(new Microsoft.SqlServer.Management.Common.ServerConnection(Con));
                 try
                 {
-                    var abc = server.ConnectionContext.ExecuteNonQuery(contents);
+                    server.ConnectionContext.ExecuteNonQuery(contents);
                     frLog += "\n";
-                    frLog += "\n\nاجرای فایل " + file.ToString() + " با موفقیت به پایان رسید\n";
+                    frLog += "\n\nاجرای فایل " + file + " با موفقیت به پایان رسید\n";
                     frLog += "\n";
                 }
                 catch (Exception)
                 {
                     frLog += "\n";
-                    frLog += "\n\nخطا در اجرای فایل " + file.ToString() + "\n";
+                    frLog += "\n\nخطا در اجرای فایل " + file + "\n";
                     frLog += "\n";
                 }
 
@@ -488,7 +485,7 @@ namespace runsazmantest
         /// </summary>
         private void UpdateVersionToDb(string address, string OldVersion)
         {
-            string conStr = @"Data Source=" + address.ToString() + ";Initial Catalog=Sazman40;Integrated Security=True";
+            string conStr = @"Data Source=" + address + ";Initial Catalog=Sazman40;Integrated Security=True";
             string sqlCmd = @"select convert(varchar(10) , convert(nvarchar(120) ,BaseSystemVersion))  from BasicInformation";
             SqlConnection con = new SqlConnection(conStr);
             SqlCommand cmd = new SqlCommand(sqlCmd, con);
@@ -499,9 +496,8 @@ namespace runsazmantest
             con.Close();
             string _ko;
             string _vr;
-            string tmpsqlCmd = @"Data Source=" + address.ToString() + ";Initial Catalog=Sazman40;Integrated Security=True";
             string tmpsqlCmd2 = @"select [dbo].[GlutFn]() as 'key',[dbo].[VersionFn]() AS 'ver'  ";
-            SqlConnection con2 = new SqlConnection(tmpsqlCmd);
+            SqlConnection con2 = new SqlConnection(conStr);
             SqlCommand cmd2 = new SqlCommand(tmpsqlCmd2, con2);
             con2.Open();
             SqlDataReader dr2 = cmd2.ExecuteReader();
@@ -520,13 +516,13 @@ namespace runsazmantest
                 cmd3.Parameters.AddWithValue("@OldVersion", OldVersion ?? "");
                 cmd3.Parameters.AddWithValue("@TmpVer", tmpVer ?? "");
                 con3.Open();
-                int count = cmd3.ExecuteNonQuery();
+                cmd3.ExecuteNonQuery();
                 con3.Close();
                 txtLogPatch.Text += "\nبه روز رسانی ورژن دیتابیس باموفقیت اعمال گردید\n";
             }
             catch (Exception ex2)
             {
-                txtLogPatch.Text += "خطا در بروز رسانی \n" + ex2?.ToString() + "\n";
+                txtLogPatch.Text += "خطا در بروز رسانی \n" + ex2 + "\n";
             }
 
         }
