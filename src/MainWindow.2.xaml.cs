@@ -83,20 +83,20 @@ namespace runsazmantest
             IMGlOADING.Visibility = Visibility.Visible;
             Mouse.OverrideCursor = Cursors.Wait;
             // The wait runs on a pool thread so the loading image and wait cursor get painted; the
-            // continuation is scheduled back on the UI thread because pross touches controls
+            // continuation is scheduled back on the UI thread because RunUpdate touches controls
             // directly.
             Task.Factory.StartNew(() =>
             {
                 System.Threading.Thread.Sleep(4000);
             }).ContinueWith((t) =>
             {
-                pross();
+                RunUpdate();
                 IMGlOADING.Visibility = Visibility.Hidden;
                 Mouse.OverrideCursor = null;
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        private void pross()
+        private void RunUpdate()
         {
             btnUpdate.IsEnabled = false;
             //kill process
@@ -214,19 +214,19 @@ namespace runsazmantest
                 }
                 StreamReader reader = new StreamReader(fileName);
                 string inputLine = reader.ReadLine();
-                string[] sum = new string[2];
+                string[] lines = new string[2];
                 int i = 0;
                 // The buffer holds exactly two lines. A third line throws IndexOutOfRange, which
-                // the catch turns into a message and exit. With one line, sum[1] stays null and
+                // the catch turns into a message and exit. With one line, lines[1] stays null and
                 // concatenates as empty, giving "name\".
                 while (inputLine != null)
                 {
-                    sum[i] = inputLine;
+                    lines[i] = inputLine;
                     inputLine = reader.ReadLine(); 
                     i++;
                 }
                 reader.Close();
-                string address = sum[0]+"\\"+sum[1];
+                string address = lines[0]+"\\"+lines[1];
                 lansetting.address = address;
                 // The address always contains the backslash, so Substring never sees an empty
                 // string. A first line of "." makes this a server, e.g. lines "." and "SQLEXPRESS"
@@ -257,20 +257,20 @@ namespace runsazmantest
                 string fileName =AppDomain.CurrentDomain.BaseDirectory + "Files/Ver2Ver.txt";
                 StreamReader reader = new StreamReader(fileName);
                 string inputLine = reader.ReadLine();
-                string[] sum = new string[2];
+                string[] lines = new string[2];
                 int i = 0;
                 // Same two-line limit as LanSetting. Line one becomes NewVersion and line two
                 // OldVersion. A missing second line leaves OldVersion null, which Dbup sends as an
                 // empty string.
                 while (inputLine != null)
                 {
-                    sum[i] = inputLine;
+                    lines[i] = inputLine;
                     inputLine = reader.ReadLine();
                     i++;
                 }
                 reader.Close();
-                ver2ver.NewVersion = sum[0];
-                ver2ver.OldVersion = sum[1];
+                ver2ver.NewVersion = lines[0];
+                ver2ver.OldVersion = lines[1];
                 return ver2ver;
             }
             catch

@@ -28,7 +28,7 @@ namespace runsazmantest
             public string OldVersion { get; set; }
             public string NewVersion { get; set; }
         }
-        private SqlPath structX = new SqlPath();
+        private SqlPath sqlPath = new SqlPath();
         public MainWindow()
         {
             try
@@ -39,20 +39,20 @@ namespace runsazmantest
             }
             catch { }
             InitializeComponent();
-            structX = CheckTypeDb("pathToDb.txt");
+            sqlPath = CheckTypeDb("pathToDb.txt");
             FileVersion structVer = GetFileVersion();
             btnUpdate.Content = "نسخه قبل به روز رسانی : " + structVer.OldVersion;
             label2.Content = "نسخه جدید : " + structVer.NewVersion + " "
                 + " نسخه قبل : " + structVer.OldVersion
-                + " نوع دیتابیس : " + structX.type;
+                + " نوع دیتابیس : " + sqlPath.type;
             // The version check applies only to addresses without "Data Source=.". The database
             // version must equal either the new or the old version from version.txt, so a database
             // already on the new version still passes.
-            if (structX != null)
+            if (sqlPath != null)
             {
-                if (!structX.address.Contains("Data Source=."))
+                if (!sqlPath.address.Contains("Data Source=."))
                 {
-                    string TmpVer = DbLocal(structX.address);
+                    string TmpVer = DbLocal(sqlPath.address);
                     if (structVer.NewVersion == TmpVer || structVer.OldVersion == TmpVer)
                     {
                     }
@@ -120,16 +120,16 @@ namespace runsazmantest
 
             // WEBSAZMAN addresses run scripts through ExeQueryWeb. Otherwise only the ODBC type
             // runs them, so SQLSERVER runs no scripts here.
-            if (structX.address.Contains("Data Source=."))
+            if (sqlPath.address.Contains("Data Source=."))
             {
-                if (structX.address.Contains("Data Source=."))
+                if (sqlPath.address.Contains("Data Source=."))
                 {
                     string tmpQuery = null;
                     try
                     {
-                        tmpQuery = ExeQueryWeb(structX.address,
-                        structX.par3,
-                        structX.par4);
+                        tmpQuery = ExeQueryWeb(sqlPath.address,
+                        sqlPath.par3,
+                        sqlPath.par4);
                     }
                     catch { }
                     if (tmpQuery != null)
@@ -146,12 +146,12 @@ namespace runsazmantest
             }
             else
             {
-                if (structX.type == "ODBC")
+                if (sqlPath.type == "ODBC")
                 {
                     string tmpQuery = null;
                     try
                     {
-                        tmpQuery = ExeQuery(structX.address);
+                        tmpQuery = ExeQuery(sqlPath.address);
                     }
                     catch { }
                     if (tmpQuery != null)
@@ -197,10 +197,10 @@ namespace runsazmantest
             {
                 // The version is recorded only for addresses without "Data Source=.". Any
                 // exception lands in the catch below and only adds a log line.
-                if (!structX.address.Contains("Data Source=."))
+                if (!sqlPath.address.Contains("Data Source=."))
                 {
                     FileVersion _strVer = GetFileVersion();
-                    UpdateVersionToDb(structX.address, _strVer.OldVersion);
+                    UpdateVersionToDb(sqlPath.address, _strVer.OldVersion);
                 }
             }
             catch {
