@@ -122,26 +122,23 @@ namespace runsazmantest
             // runs them, so SQLSERVER runs no scripts here.
             if (sqlPath.address.Contains("Data Source=."))
             {
-                if (sqlPath.address.Contains("Data Source=."))
+                string tmpQuery = null;
+                try
                 {
-                    string tmpQuery = null;
-                    try
-                    {
-                        tmpQuery = ExeQueryWeb(sqlPath.address,
-                        sqlPath.par3,
-                        sqlPath.par4);
-                    }
-                    catch { }
-                    if (tmpQuery != null)
-                    {
-                        // Assigning replaces anything already in the log rather than appending.
-                        txtLogPatch.Text = tmpQuery;
-                        txtLogPatch.Text += "\n###############اجرای فعالسازی هوشمند با موفقیت به پایان رسید###############\n";
-                    }
-                    else
-                    {
-                        txtLogPatch.Text += "\n###############فعال سازی هوشمند با مشکل مواجه گردید###############\n";
-                    }
+                    tmpQuery = ExeQueryWeb(sqlPath.address,
+                    sqlPath.par3,
+                    sqlPath.par4);
+                }
+                catch { }
+                if (tmpQuery != null)
+                {
+                    // Assigning replaces anything already in the log rather than appending.
+                    txtLogPatch.Text = tmpQuery;
+                    txtLogPatch.Text += "\n###############اجرای فعالسازی هوشمند با موفقیت به پایان رسید###############\n";
+                }
+                else
+                {
+                    txtLogPatch.Text += "\n###############فعال سازی هوشمند با مشکل مواجه گردید###############\n";
                 }
             }
             else
