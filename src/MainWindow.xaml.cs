@@ -164,7 +164,7 @@ namespace runsazmantest
             }
 
             #endregion
-            #region 'کوچ برنامه جدید
+            #region کوچ برنامه جدید
             // Copies the New\n folder under the updater's directory into the chosen install
             // folder.
             string SourceDir, DestDir;
@@ -179,7 +179,7 @@ namespace runsazmantest
                 this.txtLogPatch.Text += "\n گیر کرد در کپی \n" + SourceDir + "\n";
             }
             #endregion
-            #region 'فعال سازی Sazman
+            #region فعال سازی Sazman
             try
             {
                 // Started after the copy and not awaited; failures to start are ignored.
@@ -189,7 +189,7 @@ namespace runsazmantest
             {
             }
             #endregion
-            #region O nTheRun
+            #region OnTheRun
             try
             {
                 // The version is recorded only for addresses without "Data Source=.". Any
