@@ -351,7 +351,7 @@ namespace runsazmantest
         private void Dbup(string DataSource,string version)
         {
             string SazmanCode;
-            //Initial Cinfiguration Variables
+            //Initial Configuration Variables
             string connectString = "Data Source=" + DataSource + ";Network Library=DBMSSOCN;Initial Catalog=HamlNaghl;User Id=sa;Password=YOUR_LOCAL_DB_PASSWORD;";                        
             string SQLQuery = "select SazmanCode from CompanyInf";
             
